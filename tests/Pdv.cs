@@ -18,16 +18,17 @@ static class Pdv {
         foreach (var e in env ?? new Dictionary<string, string>()) start.Environment[e.Key] = e.Value;
         using var p = Process.Start(start)!;
         p.StandardInput.Write(input); p.StandardInput.Close();
-        var output = p.StandardOutput.ReadToEndAsync(); var error = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEndAsync(); p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(60000)) p.Kill(true);
         p.WaitForExit();
-        return (p.ExitCode, output.Result + error.Result);
+        return (p.ExitCode, output.Result);
     }
     public static void Must(IDictionary<string, string> env, string file, string args) { var r = Run(file, args, env: env); Assert.True(r.Code == 0, r.Out); }
 
-    // A3Provider with one request a line; `person` is the shell line with which the person answers the PIN dialog.
+    // A3Provider with one request a line; `person` is the shell line with which the person answers
+    // the PIN dialog, a moment after it shows.
     public static (int Code, JsonNode[] Replies) A3(IDictionary<string, string> env, string? person, params object[] requests) {
-        using var typing = person == null ? null : Process.Start("bash", new[] { "-c", "xdotool search --sync --name 'autoriza.*A3' >/dev/null && " + person });
+        using var typing = person == null ? null : Process.Start("bash", new[] { "-c", "xdotool search --sync --name 'autoriza.*A3' >/dev/null && sleep 1 && " + person });
         var r = Run("mono", Path.Combine(Root, "002_part/bin/Debug/net48/A3Provider.exe"), string.Concat(requests.Select(q => JsonSerializer.Serialize(q) + "\n")), env: env);
         if (typing != null && !typing.WaitForExit(10000)) typing.Kill();
         return (r.Code, r.Out.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)!).ToArray());
