@@ -4,6 +4,7 @@ using Xunit;
 
 // The app's side of the update handshake: the installer in update/, the app's working directory above it.
 public class CalraVexTests {
+    static readonly string Exe = Path.Combine(Pdv.Root, "001_part/bin/Debug/net48/CalraVex.exe");
     readonly string dir = Pdv.Temp(), update;
     string Setup => Path.Combine(update, "setup.sh");
     string Beside(string name) => Path.Combine(update, name);
@@ -16,7 +17,7 @@ public class CalraVexTests {
     }
     string Hash() => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Setup)));
     Task<(int Code, string Out)> Launch(int pid, string hash, string version = "3.1.0") =>
-        Task.Run(() => Pdv.Run("mono", $"{Pdv.Root}/001_part/bin/Debug/net48/CalraVex.exe {pid} update/setup.sh {hash} {version} pdv.exe 2026.12/1", dir: dir));
+        Task.Run(() => Pdv.Run("mono", $"{Exe} {pid} update/setup.sh {hash} {version} pdv.exe 2026.12/1", dir: dir));
     static void WaitFor(string file) {
         for (int i = 0; i < 200 && !File.Exists(file); i++) Thread.Sleep(100);
         Assert.True(File.Exists(file), file);
@@ -52,7 +53,7 @@ public class CalraVexTests {
 
     [Fact]
     public async Task WritesArgumentErrorsToTheWorkingDirectory() {
-        Assert.Equal(1, Pdv.Run("mono", $"{Pdv.Root}/001_part/bin/Debug/net48/CalraVex.exe 1 2 3", dir: dir).Code);
+        Assert.Equal(1, Pdv.Run("mono", $"{Exe} 1 2 3", dir: dir).Code);
         Assert.Equal("Argumentos de atualização inválidos.", File.ReadAllText(Path.Combine(dir, "launcher.error")));
         Assert.Equal(1, (await Launch(EndedPid(), Hash(), "3.1")).Code);
         Assert.Equal("Dados do manifesto inválidos.", File.ReadAllText(Path.Combine(dir, "launcher.error")));

@@ -41,7 +41,7 @@ static class Pdv {
         Assert.Equal(error, (string)r.Replies.Last()["error"]!);
     }
     public static object Open(JsonNode listed) => new { action = "open", descriptor = listed["descriptor"] };
-    public static object Sign(string hash = "SHA256", byte[]? digest = null) => new { action = "sign", hash, digest = Convert.ToBase64String(digest ?? Chain.Digest) };
+    public static object Sign(string hash = "SHA256") => new { action = "sign", hash, digest = Convert.ToBase64String(Chain.Digest) };
     public static void OpensWithTheIntermediateAlone(JsonNode reply) {
         Assert.Equal(Chain.Leaf.Thumbprint, (string)reply["result"]!["thumbprint"]!);
         Assert.Equal(new[] { Convert.ToBase64String(Chain.Int.RawData) }, reply["chain"]!.AsArray().Select(c => (string)c!));
