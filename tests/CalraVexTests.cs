@@ -4,7 +4,7 @@ using Xunit;
 
 // The app's side of the update handshake: the installer in update/, the app's working directory above it.
 public class CalraVexTests {
-    static readonly string Exe = Path.Combine(Pdv.Root, "001_part/bin/Debug/net48/CalraVex.exe");
+    static readonly string Exe = Path.Combine(Pdv.Root, "CalraVex/bin/Debug/net48/CalraVex.exe");
     readonly string dir = Pdv.Temp(), update;
     string Setup => Path.Combine(update, "setup.sh");
     string Beside(string name) => Path.Combine(update, name);

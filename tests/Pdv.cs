@@ -29,7 +29,7 @@ static class Pdv {
     // the PIN dialog, a moment after it shows.
     public static (int Code, JsonNode[] Replies) A3(IDictionary<string, string> env, string? person, params object[] requests) {
         using var typing = person == null ? null : Process.Start("bash", new[] { "-c", "xdotool search --sync --name 'autoriza.*A3' >/dev/null && sleep 1 && " + person });
-        var r = Run("mono", Path.Combine(Root, "002_part/bin/Debug/net48/A3Provider.exe"), string.Concat(requests.Select(q => JsonSerializer.Serialize(q) + "\n")), env: env);
+        var r = Run("mono", Path.Combine(Root, "A3Provider/bin/Debug/net48/A3Provider.exe"), string.Concat(requests.Select(q => JsonSerializer.Serialize(q) + "\n")), env: env);
         if (typing != null && !typing.WaitForExit(10000)) typing.Kill();
         return (r.Code, r.Out.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)!).ToArray());
     }
