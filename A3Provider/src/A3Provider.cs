@@ -130,7 +130,7 @@ internal class A3Provider
         // With a protected authentication path the PIN is typed on the device itself, so a null
         // PIN is passed to Login.
         try { if(!ti.TokenFlags.ProtectedAuthenticationPath)pin=AskPin(ti.Label.Trim()); session.Login(CKU.CKU_USER,pin); loggedIn=true; }
-        catch(Pkcs11Exception ex) { if((int)ex.RV!=0x100)throw; } finally { if(pin!=null) Array.Clear(pin,0,pin.Length); }
+        catch(Pkcs11Exception ex) { if(ex.RV!=CKR.CKR_USER_ALREADY_LOGGED_IN)throw; } finally { if(pin!=null) Array.Clear(pin,0,pin.Length); }
     }
     static byte[] Sign(Dictionary<string,object> req) {
         byte[] digest=Convert.FromBase64String(S(req,"digest")); string hash=S(req,"hash"); string prefix; int expected;
