@@ -170,8 +170,7 @@ internal class A3Provider
         Console.InputEncoding=new UTF8Encoding(false); Console.OutputEncoding=new UTF8Encoding(false);
         try {
             string line; while((line=Console.ReadLine())!=null) {
-                // This limit matches the serializer's MaxJsonLength.
-                try { if(line.Length>1048576)throw new Exception("Solicitação A3 excede 1 MB."); var req=json.Deserialize<Dictionary<string,object>>(line); string a=S(req,"action");
+                try { if(line.Length>json.MaxJsonLength)throw new Exception("Solicitação A3 excede 1 MB."); var req=json.Deserialize<Dictionary<string,object>>(line); string a=S(req,"action");
                     // "list" ends the loop after one reply. "open" is accepted only once and
                     // "sign" only after an open, and anything else ends the process with exit code
                     // 1.
