@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 
 internal class CalraVex {
     /// <summary>
-    /// Stays empty until the setup path is known, so a failure before line 46 writes the error file
+    /// Stays empty until the setup path is known, so a failure before it is set writes the error file
     /// relative to the working directory.
     /// </summary>
     private static string Folder = "";
