@@ -44,7 +44,7 @@ static class Pdv {
     public static object Sign(string hash = "SHA256") => new { action = "sign", hash, digest = Convert.ToBase64String(Chain.Digest) };
     public static void OpensWithTheIntermediateAlone(JsonNode reply) {
         Assert.Equal(Chain.Leaf.Thumbprint, (string)reply["result"]!["thumbprint"]!);
-        Assert.Equal(new[] { Convert.ToBase64String(Chain.Int.RawData) }, reply["chain"]!.AsArray().Select(c => (string)c!));
+        Assert.Equal(new[] { Convert.ToBase64String(Chain.Intermediate.RawData) }, reply["chain"]!.AsArray().Select(c => (string)c!));
     }
     public static void Verifies(JsonNode reply) {
         using var key = Chain.Leaf.GetRSAPublicKey()!;
@@ -55,14 +55,14 @@ static class Pdv {
 // A chain valid now, made at test time: self-signed root, intermediate CA, leaf with an RSA 2048 key.
 static class Chain {
     public static readonly RSA LeafKey = RSA.Create(2048);
-    public static readonly X509Certificate2 Root, Int, Leaf;
+    public static readonly X509Certificate2 Root, Intermediate, Leaf;
     public static readonly byte[] Digest = SHA256.HashData("NFC-e"u8);
     static Chain() {
         var from = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-1)); var to = from.AddDays(30);
-        using RSA rootKey = RSA.Create(2048), intKey = RSA.Create(2048);
+        using RSA rootKey = RSA.Create(2048), intermediateKey = RSA.Create(2048);
         Root = Request("Raiz Teste", rootKey, true).CreateSelfSigned(from, to);
-        Int = Request("Intermediaria Teste", intKey, true).Create(Root, from, to, new byte[] { 2 });
-        using var issuer = Int.CopyWithPrivateKey(intKey);
+        Intermediate = Request("Intermediaria Teste", intermediateKey, true).Create(Root, from, to, new byte[] { 2 });
+        using var issuer = Intermediate.CopyWithPrivateKey(intermediateKey);
         Leaf = Request("PDV Teste", LeafKey, false).Create(issuer, from, to, new byte[] { 3 });
     }
     static CertificateRequest Request(string name, RSA key, bool ca) {

@@ -15,7 +15,7 @@ public class TokenTests {
         File.WriteAllText(Dir + "/key.pem", Chain.LeafKey.ExportPkcs8PrivateKeyPem());
         Pdv.Must(Env, "softhsm2-util", "--init-token --free --label A3 --pin 1234 --so-pin 4321");
         Pdv.Must(Env, "softhsm2-util", $"--import {Dir}/key.pem --token A3 --label k --id 01 --pin 1234");
-        foreach (var (name, cert, id) in new[] { ("leaf", Chain.Leaf, " --id 01"), ("int", Chain.Int, ""), ("root", Chain.Root, "") }) {
+        foreach (var (name, cert, id) in new[] { ("leaf", Chain.Leaf, " --id 01"), ("int", Chain.Intermediate, ""), ("root", Chain.Root, "") }) {
             File.WriteAllBytes($"{Dir}/{name}.der", cert.RawData);
             Pdv.Must(Env, "pkcs11-tool", $"--module /usr/lib/softhsm/libsofthsm2.so --login --pin 1234 --write-object {Dir}/{name}.der --type cert --label {name}{id}");
         }

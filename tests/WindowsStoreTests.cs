@@ -9,7 +9,7 @@ public class WindowsStoreTests {
     static WindowsStoreTests() {
         File.WriteAllBytes(Dir + "/leaf.pfx", Chain.Leaf.CopyWithPrivateKey(Chain.LeafKey).ExportPkcs12(Pkcs12ExportPbeParameters.Pkcs12TripleDesSha1, "x"));
         File.WriteAllBytes(Dir + "/leaf.cer", Chain.Leaf.RawData);
-        File.WriteAllBytes(Dir + "/int.cer", Chain.Int.RawData);
+        File.WriteAllBytes(Dir + "/int.cer", Chain.Intermediate.RawData);
         Pdv.Must(Env, "certmgr", $"-importKey -c -p x My {Dir}/leaf.pfx");
         Pdv.Must(Env, "certmgr", $"-add -c My {Dir}/leaf.cer");
         Pdv.Must(Env, "certmgr", $"-add -c CA {Dir}/int.cer");
